@@ -37,7 +37,7 @@ namespace MLPA_Sample_Anonymiser_Support_Tool.Tests
             return path;
         }
 
-        static FSAFile.FSADirectoryEntry Find(FSAFile file, string name) => file.Entries.Single(x => x.Name == name);
+        internal static FSAFile.FSADirectoryEntry Find(FSAFile file, string name) => file.Entries.Single(x => x.Name == name);
 
         [Fact]
         public void ReadsEntriesAndTexts()

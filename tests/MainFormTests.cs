@@ -9,8 +9,7 @@ namespace MLPA_Sample_Anonymiser_Support_Tool.Tests
 {
     public class MainFormTests
     {
-        static string SampleName(string path)
-            => new FSAFile(new FileInfo(path)).Entries.Single(x => x.Name == "SMPL").Text;
+        static string SampleName(string path) => FSAFileTests.Find(new FSAFile(new FileInfo(path)), "SMPL").Text;
 
         [Fact]
         public void AnonymiseWritesCopiesNamedByType()
