@@ -56,12 +56,15 @@ namespace MLPA_Sample_Anonymiser_Support_Tool.Tests
             Find(file, "SMPL").UpdateString("A much longer anonymous sample name");
             Find(file, "CTNM").UpdateString("abc");
             FileInfo target = new FileInfo(Path.GetTempFileName());
+            System.IO.File.WriteAllBytes(target.FullName, new byte[1000]);
             file.WriteFile(target);
 
             FSAFile written = new FSAFile(target);
             Assert.Equal(new[] { "A much longer anonymous sample name", "abc", "" }, written.Entries.Select(x => x.Text));
             Assert.Equal(4, Find(written, "CTNM").DataSize);
             Assert.Equal(new byte[] { 0, 1, 0, 2, 0, 3 }, Find(written, "DATA").Data);
+            // A longer file that stood there before is replaced: the copy ends with its directory.
+            Assert.Equal(128 + 36 + 6 + 3 * 28, new FileInfo(target.FullName).Length);
         }
 
         [Fact]

@@ -46,7 +46,7 @@ namespace MLPA_Sample_Anonymiser_Support_Tool.File
 
         public void WriteFile(FileInfo targetFile)
         {
-            using (BinaryWriter writer = new BinaryWriter(targetFile.OpenWrite()))
+            using (BinaryWriter writer = new BinaryWriter(targetFile.Create()))
             {
                 writer.Write(Encoding.ASCII.GetBytes("ABIF"));
                 writer.WriteBigEndInt((short)101);
