@@ -198,7 +198,7 @@ namespace MLPA_Sample_Anonymiser_Support_Tool.File
                         break;
                     case 0x13:
                         //Encode string as its byte values and terminate with zero
-                        Data = Encoding.ASCII.GetBytes(Value + "\0").ToArray();
+                        Data = Encoding.ASCII.GetBytes(Value + "\0");
                         break;
                     default:
                         throw new Exception("Trying to update non text field");
